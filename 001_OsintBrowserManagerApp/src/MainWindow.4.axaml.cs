@@ -1,0 +1,5 @@
+namespace OsintBrowserManager.App;
+
+public partial class MainWindow : Controls.ChromelessWindow
+{
+}

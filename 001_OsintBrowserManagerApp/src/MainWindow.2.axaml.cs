@@ -5,6 +5,7 @@ using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Input;
+using Avalonia.Platform.Storage;
 using OsintBrowserManager.App.Controls;
 using OsintBrowserManager.App.Models;
 using OsintBrowserManager.App.Services;

@@ -602,6 +602,7 @@ public partial class MainWindow : ChromelessWindow
     /// </summary>
     private ComboBox PolicyCombo() => new ComboBox
     {
+        IsEditable = true,
         MaxWidth = 200,
         HorizontalAlignment = HorizontalAlignment.Left,
         Margin = new Thickness(0, 2, 0, 10),

@@ -61,6 +61,14 @@ internal static class Env
             createDesktopShortcuts = shortcuts, managedProfilePrefix = "osint-", theme = "dark",
         }));
 
+    /// <summary>Browsers that tests started (the firefox stand-in runs under the name firefox).</summary>
+    public static System.Diagnostics.Process[] Browsers() => System.Diagnostics.Process.GetProcessesByName("firefox");
+
+    public static void KillBrowsers()
+    {
+        foreach (var browser in Browsers()) { browser.Kill(); browser.WaitForExit(); }
+    }
+
     /// <summary>A profile folder as -CreateProfile leaves it, hardened, and a registry record for a persona.</summary>
     public static string AddProfile(string dataRoot, string name, bool started = false)
     {

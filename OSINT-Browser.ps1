@@ -451,6 +451,118 @@ function New-Package {
     finally { Remove-Item -LiteralPath $stage -Recurse -Force -ErrorAction SilentlyContinue }
 }
 
+# ---- passive recon ----
+
+# Public services; Config/endpoints.json may point any of them elsewhere (the stand-in, a mirror).
+$DefaultEndpoints = [ordered]@{
+    dohUrl           = 'https://cloudflare-dns.com/dns-query'
+    rdapBootstrapUrl = 'https://data.iana.org/rdap/dns.json'
+    rdapFallbackUrl  = 'https://rdap.org'
+    crtShUrl         = 'https://crt.sh'
+    shodanUrl        = 'https://api.shodan.io'
+}
+$DnsTypes = [ordered]@{ A = 1; AAAA = 28; CNAME = 5; MX = 15; NS = 2; TXT = 16 }
+$SubdomainCap = 15
+
+function Get-Json([string]$Uri) {
+    try { $Http.GetStringAsync($Uri).GetAwaiter().GetResult() | ConvertFrom-Json -AsHashtable -DateKind String }
+    catch { throw ($_.Exception.InnerException ?? $_.Exception).Message }
+}
+
+# NXDOMAIN is an empty answer, not an error.
+function Resolve-Dns([string]$Name, [string]$Type) {
+    $answer = Get-Json "$($Endpoints.dohUrl)?name=$([uri]::EscapeDataString($Name))&type=$Type"
+    if ($answer.Status -notin 0, 3) { throw "$Type lookup for $Name failed (DNS status $($answer.Status))" }
+    @($answer.Answer | Where-Object { $_ -and $_.type -eq $DnsTypes[$Type] } | ForEach-Object { $_.data.Trim('"') })
+}
+
+function ConvertTo-RdapInfo($Rdap, [string]$Provider) {
+    [ordered]@{
+        available = $true; provider = $Provider; reason = $null
+        events = @($Rdap.events | Where-Object { $_ } | ForEach-Object { [ordered]@{ action = $_.eventAction; date = $_.eventDate } })
+        nameservers = @($Rdap.nameservers | Where-Object { $_ } | ForEach-Object { $_.ldhName.ToLowerInvariant() })
+        status = @($Rdap.status | Where-Object { $_ })
+    }
+}
+
+# The registry's own server from the IANA bootstrap first, then the rdap.org aggregator.
+function Get-Rdap([string]$Domain) {
+    $errors = @()
+    try {
+        $tld = $Domain.Split('.')[-1]
+        $server = $null
+        foreach ($service in (Get-Json $Endpoints.rdapBootstrapUrl).services) { if ($service[0] -contains $tld) { $server = $service[1][0]; break } }
+        if (-not $server) { throw "no RDAP server for .$tld in the bootstrap file" }
+        return ConvertTo-RdapInfo (Get-Json "$($server.TrimEnd('/'))/domain/$Domain") 'direct'
+    }
+    catch { $errors += "direct: $_" }
+    try { return ConvertTo-RdapInfo (Get-Json "$($Endpoints.rdapFallbackUrl)/domain/$Domain") 'rdap.org' }
+    catch { $errors += "rdap.org: $_" }
+    [ordered]@{ available = $false; provider = $null; reason = $errors -join '; '; events = @(); nameservers = @(); status = @() }
+}
+
+function Invoke-Recon([string]$Domain) {
+    $domain = $Domain.Trim().TrimEnd('.').ToLowerInvariant()
+    if (-not $domain) { Fail 'INVALID_DOMAIN' 'Enter a domain.' }
+    $script:Endpoints = $DefaultEndpoints
+    $endpointsPath = Join-Path $ConfigDir 'endpoints.json'
+    if (Test-Path -LiteralPath $endpointsPath) { $overrides = Read-Json $endpointsPath; foreach ($key in @($overrides.Keys)) { $Endpoints[$key] = $overrides[$key] } }
+    $script:Http = [Net.Http.HttpClient]::new()
+    $Http.Timeout = [TimeSpan]::FromSeconds(20)
+    $Http.DefaultRequestHeaders.Accept.ParseAdd('application/dns-json')
+    $Http.DefaultRequestHeaders.Accept.ParseAdd('application/json')
+
+    $records = [ordered]@{}
+    $dnsErrors = @(foreach ($type in $DnsTypes.Keys) {
+            try { $records[$type] = @(Resolve-Dns $domain $type) } catch { $records[$type] = @(); "${type}: $_" }
+        })
+
+    try {
+        $certs = @(Get-Json "$($Endpoints.crtShUrl)/?q=$([uri]::EscapeDataString("%.$domain"))&output=json")
+        $subdomains = @($certs | ForEach-Object { $_.name_value -split '\s+' } | ForEach-Object { $_.Trim().ToLowerInvariant() } |
+                Where-Object { $_.EndsWith(".$domain") -and -not $_.Contains('*') } | Sort-Object -Unique)
+        $ct = [ordered]@{ available = $true; reason = $null; certificateCount = @($certs | ForEach-Object { $_.id } | Sort-Object -Unique).Count; subdomains = $subdomains }
+    }
+    catch { $ct = [ordered]@{ available = $false; reason = "$_"; certificateCount = 0; subdomains = @() } }
+
+    $resolution = @(foreach ($name in ($ct.subdomains | Select-Object -First $SubdomainCap)) {
+            $ips = @(); $errors = @()
+            foreach ($type in 'A', 'AAAA') { try { $ips += @(Resolve-Dns $name $type) } catch { $errors += "$_" } }
+            [ordered]@{ hostname = $name; ips = $ips; errors = $errors }
+        })
+    $addresses = @(@($records.A) + @($records.AAAA) + @($resolution | ForEach-Object { $_.ips }) | Select-Object -Unique)
+
+    $ownership = @(foreach ($ip in $addresses) {
+            try {
+                $net = Get-Json "$($Endpoints.rdapFallbackUrl)/ip/$ip"
+                [ordered]@{ ipAddress = $ip; available = $true; reason = $null; name = $net.name; country = $net.country
+                    startAddress = $net.startAddress; endAddress = $net.endAddress }
+            }
+            catch { [ordered]@{ ipAddress = $ip; available = $false; reason = "$_" } }
+        })
+
+    $secretsPath = Join-Path $ConfigDir 'secrets.json'
+    $key = if (Test-Path -LiteralPath $secretsPath) { (Read-Json $secretsPath).shodanApiKey }
+    $shodan = @(if ($key) {
+            foreach ($ip in $addresses | Where-Object { $_ -match '^\d+\.\d+\.\d+\.\d+$' }) {
+                try {
+                    $hostInfo = Get-Json "$($Endpoints.shodanUrl)/shodan/host/$($ip)?key=$([uri]::EscapeDataString($key))"
+                    [ordered]@{ ipAddress = $ip; available = $true; reason = $null; ports = @($hostInfo.ports); organization = $hostInfo.org
+                        services = @($hostInfo.data | Where-Object { $_ } | ForEach-Object { [ordered]@{ port = $_.port; transport = $_.transport; product = $_.product; version = $_.version } }) }
+                }
+                catch { [ordered]@{ ipAddress = $ip; available = $false; reason = "$_" } }
+            }
+        })
+
+    [ordered]@{
+        domain = $domain; dns = [ordered]@{ records = $records; errors = $dnsErrors }; rdap = Get-Rdap $domain
+        certificateTransparency = $ct; subdomainResolution = $resolution
+        subdomainsResolvedCount = @($resolution | Where-Object { $_.ips.Count }).Count
+        subdomainsSkippedCount = [Math]::Max(0, $ct.subdomains.Count - $SubdomainCap)
+        ipOwnership = $ownership; shodanConfigured = [bool]$key; shodanLookups = $shodan
+    }
+}
+
 # ---- main ----
 
 try {

@@ -29,9 +29,18 @@ public class TestAppBuilder
 internal static class Env
 {
     public static readonly string Root = AppContext.BaseDirectory;
+    /// <summary>The CLI treats a data root inside the temp folder as ephemeral, so tests get a temp folder apart from their data roots.</summary>
+    public static readonly string Temp = UseOwnTemp();
     public static readonly string Stubs = FindStubs();
     private static readonly string BasePath = string.Join(Path.PathSeparator,
         Environment.GetEnvironmentVariable("PATH")!.Split(Path.PathSeparator).Where(d => !d.TrimEnd('/').EndsWith("stubs")));
+
+    private static string UseOwnTemp()
+    {
+        var temp = Directory.CreateDirectory(Path.Combine(Root, "tmp")).FullName + Path.DirectorySeparatorChar;
+        Environment.SetEnvironmentVariable("TMPDIR", temp);
+        return temp;
+    }
 
     private static string FindStubs()
     {

@@ -23,7 +23,7 @@ public class DashboardTests
     public async Task Start_WithoutTheScript_SaysFilesNotFound()
     {
         // The service looks beside the exe and above it; a base directory in an empty folder has neither.
-        var empty = Directory.CreateTempSubdirectory().FullName;
+        var empty = Directory.CreateDirectory(Path.Combine(Env.SystemTemp, Guid.NewGuid().ToString("N"))).FullName;
         AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", empty + Path.DirectorySeparatorChar);
         MainWindow window;
         try { window = new MainWindow(); }

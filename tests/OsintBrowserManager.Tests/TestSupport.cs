@@ -30,6 +30,7 @@ internal static class Env
 {
     public static readonly string Root = AppContext.BaseDirectory;
     /// <summary>The CLI treats a data root inside the temp folder as ephemeral, so tests get a temp folder apart from their data roots.</summary>
+    public static readonly string SystemTemp = Path.GetTempPath();
     public static readonly string Temp = UseOwnTemp();
     public static readonly string Stubs = FindStubs();
     private static readonly string BasePath = string.Join(Path.PathSeparator,

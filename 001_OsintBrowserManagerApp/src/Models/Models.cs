@@ -23,7 +23,6 @@ public class FirefoxEnvironment
 /// <summary>The VPN state as read from the machine's network interfaces.</summary>
 public class VpnState
 {
-    public string Provider { get; set; } = "";
     public bool Connected { get; set; }
     public string? Interface { get; set; }
     public string Assessment { get; set; } = "";

@@ -253,11 +253,12 @@ function Invoke-SaveSettings {
 }
 
 function Invoke-Launch {
-    $preflight = Get-Preflight (Get-Profile $Target)
+    $prof = Get-Profile $Target
+    $preflight = Get-Preflight $prof
     if (-not $preflight.canLaunch) { return [ordered]@{ launched = $false; reason = $preflight.blockReason; processId = $null } }
     # Redirected, so the browser never holds the caller's output pipe open.
     $log = Join-Path ([IO.Path]::GetTempPath()) "osint-browser-$Target.log"
-    $process = Start-Process -FilePath $Firefox -ArgumentList '-profile', "`"$(Join-Path $DataRoot $Target)`"", '-no-remote' `
+    $process = Start-Process -FilePath $Firefox -ArgumentList '-profile', "`"$($prof.dir)`"", '-no-remote' `
         -RedirectStandardOutput $log -RedirectStandardError "$log.err" -PassThru
     [ordered]@{ launched = $true; reason = $null; processId = $process.Id }
 }

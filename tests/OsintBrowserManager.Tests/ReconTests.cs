@@ -33,7 +33,7 @@ public sealed class ReconTests : IDisposable
 
     public void Dispose()
     {
-        _server.Kill();
+        _server.Kill(entireProcessTree: true);
         File.Delete(Path.Combine(Env.Root, "Config", "endpoints.json"));
         File.Delete(Path.Combine(Env.Root, "Config", "secrets.json"));
     }

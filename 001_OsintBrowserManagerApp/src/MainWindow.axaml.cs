@@ -318,9 +318,7 @@ public partial class MainWindow : ChromelessWindow
         catch (Exception ex)
         {
             InstallFirefoxResultText.Text = $"Install failed: {ex.Message}";
-        }
-        finally
-        {
+            // After a finished install the refresh has set the button from the Firefox state.
             InstallFirefoxButton.IsEnabled = true;
         }
     }

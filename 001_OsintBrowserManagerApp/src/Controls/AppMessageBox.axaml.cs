@@ -6,8 +6,8 @@ namespace OsintBrowserManager.App.Controls;
 public partial class AppMessageBox : ChromelessWindow
 {
     /// <summary>
-    /// Stays at the enum's default value if the window closes without any button handler running;
-    /// the Closed handlers report it unchanged.
+    /// Starts as the answer the caption ✕ gives (Ok, or No in Yes/No mode), so a close without any
+    /// button handler, such as the system close shortcut, reports that answer.
     /// </summary>
     private AppMessageBoxResult _result;
 
@@ -43,6 +43,7 @@ public partial class AppMessageBox : ChromelessWindow
         box.OkButton.IsVisible = buttons == AppMessageBoxButtons.Ok;
         box.YesButton.IsVisible = buttons == AppMessageBoxButtons.YesNo;
         box.NoButton.IsVisible = buttons == AppMessageBoxButtons.YesNo;
+        box._result = buttons == AppMessageBoxButtons.YesNo ? AppMessageBoxResult.No : AppMessageBoxResult.Ok;
 
         var tcs = new TaskCompletionSource<AppMessageBoxResult>();
         if (owner is not null)

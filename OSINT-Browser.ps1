@@ -437,7 +437,7 @@ function New-Package {
         $export = Export-Manifest (Join-Path $stage 'Config/profile-export.json')
 
         $warnings = @()
-        $project = Join-Path $PSScriptRoot '001_OsintBrowserManagerApp/OsintBrowserManager.App.csproj'
+        $project = Join-Path $PSScriptRoot 'OsintBrowserManager.App/OsintBrowserManager.App.csproj'
         if (-not (Test-Path -LiteralPath $project)) { $warnings += "The GUI project ($project) is not here." }
         elseif (-not (Get-Command dotnet -ErrorAction SilentlyContinue)) { $warnings += 'The .NET SDK (dotnet) was not found.' }
         else {

@@ -4,7 +4,7 @@ using OsintBrowserManager.App.Models;
 
 namespace OsintBrowserManager.App.ViewModels;
 
-// Row ViewModel for the Compliance tab's detail list (#72). Carries a
+// Row ViewModel for the Dashboard tab's checks list. Carries a
 // status-first presentation (glyph + colour driven off check.Status)
 // plus a joined "check: detail" line for the GUI's Details panel.
 public class CheckRowViewModel
@@ -33,7 +33,7 @@ public class CheckRowViewModel
     }
 }
 
-// Row ViewModel for the Compliance tab's DataGrid (#72). Holds the
+// Row ViewModel for the Dashboard tab's DataGrid. Holds the
 // last compliance run's result on the row itself rather than in a
 // separate Dictionary keyed by name.
 public class ProfileRowViewModel : INotifyPropertyChanged

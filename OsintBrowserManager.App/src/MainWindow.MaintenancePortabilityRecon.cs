@@ -66,7 +66,7 @@ public partial class MainWindow : ChromelessWindow
             var result = await _cli.RepairAsync();
             // Only results flagged Repaired are counted, so the message reads e.g. "2/3" when one
             // profile was left as it was.
-            var repaired = System.Linq.Enumerable.Count(result.Results, r => r.Repaired);
+            var repaired = result.Results.Count(r => r.Repaired);
             MaintenanceResultText.Text =
                 $"Repair complete. Backup: {result.BackupLocation}. {repaired}/{result.Results.Count} profile(s) repaired.";
             await RefreshAllAsync();
@@ -87,13 +87,13 @@ public partial class MainWindow : ChromelessWindow
         {
             return;
         }
-        var file = await StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = "Create portable package",
             SuggestedFileName = "OSINT-Browser-Manager-Package.zip",
             FileTypeChoices = new[]
             {
-                new Avalonia.Platform.Storage.FilePickerFileType("Zip archive") { Patterns = new[] { "*.zip" } },
+                new FilePickerFileType("Zip archive") { Patterns = new[] { "*.zip" } },
             },
         });
         if (file == null)
@@ -131,13 +131,13 @@ public partial class MainWindow : ChromelessWindow
         {
             return;
         }
-        var file = await StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = "Export profile manifest",
             SuggestedFileName = "profile-export.json",
             FileTypeChoices = new[]
             {
-                new Avalonia.Platform.Storage.FilePickerFileType("JSON file") { Patterns = new[] { "*.json" } },
+                new FilePickerFileType("JSON file") { Patterns = new[] { "*.json" } },
             },
         });
         if (file == null)
@@ -245,7 +245,7 @@ public partial class MainWindow : ChromelessWindow
         // the bundled manifest is used when it exists.
         var configDir = Path.Combine(_cli.ManagerRoot, "Config");
         var bundled = Path.Combine(configDir, "profile-export.json");
-        Avalonia.Platform.Storage.IStorageFolder? suggestedFolder = null;
+        IStorageFolder? suggestedFolder = null;
         try
         {
             // A path that cannot be resolved to a folder must not stop the import, so any
@@ -256,14 +256,14 @@ public partial class MainWindow : ChromelessWindow
         {
             // Ignore -- falls back to the picker's default location.
         }
-        var picked = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        var picked = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Choose a profile export manifest to import",
             AllowMultiple = false,
             SuggestedStartLocation = suggestedFolder,
             FileTypeFilter = new[]
             {
-                new Avalonia.Platform.Storage.FilePickerFileType("JSON file") { Patterns = new[] { "*.json" } },
+                new FilePickerFileType("JSON file") { Patterns = new[] { "*.json" } },
             },
         });
         // A cancelled picker yields an empty list, so the bundled manifest is chosen if it exists;

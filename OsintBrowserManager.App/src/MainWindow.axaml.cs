@@ -34,7 +34,7 @@ public partial class MainWindow : ChromelessWindow
         {
             _cli = new OsintCliService();
         }
-        catch (System.IO.FileNotFoundException ex)
+        catch (FileNotFoundException ex)
         {
             // Only FileNotFoundException is caught here; any other exception from the service
             // constructor still escapes the window constructor.
@@ -84,7 +84,7 @@ public partial class MainWindow : ChromelessWindow
     /// FAIL outranks WARN. For example, 2 FAIL and 1 WARN gives "NOT HARDENED (2 issue(s))". An
     /// empty check list counts as "Hardened".
     /// </summary>
-    private static string ComputeHardenedState(System.Collections.Generic.IEnumerable<CheckItem> checks)
+    private static string ComputeHardenedState(IEnumerable<CheckItem> checks)
     {
         // Materialised once, because the checks are enumerated up to three times below.
         var list = checks.ToList();
@@ -182,7 +182,7 @@ public partial class MainWindow : ChromelessWindow
         {
             // Prefers the full audit from Verify over the preflight checks. Falls back to an empty
             // list when the row has neither.
-            var checks = row.LastAudit?.Checks ?? row.LastPreflight?.Checks ?? new System.Collections.Generic.List<CheckItem>();
+            var checks = row.LastAudit?.Checks ?? row.LastPreflight?.Checks ?? new List<CheckItem>();
             ChecksList.ItemsSource = checks.Select(c => new CheckRowViewModel(c)).ToList();
         }
     }
@@ -190,9 +190,8 @@ public partial class MainWindow : ChromelessWindow
     private async void VerifyButton_Click(object? sender, RoutedEventArgs e)
     {
         // Each row button carries its row in Tag; clicks without one are ignored.
-        if (_cli is null || sender is not Button { Tag: ProfileRowViewModel row }) return;
+        if (_cli is null || sender is not Button { Tag: ProfileRowViewModel row } button) return;
 
-        var button = (Button)sender;
         button.IsEnabled = false;
         try
         {
@@ -223,14 +222,13 @@ public partial class MainWindow : ChromelessWindow
 
     private async void LaunchButton_Click(object? sender, RoutedEventArgs e)
     {
-        if (_cli is null || sender is not Button { Tag: ProfileRowViewModel row }) return;
+        if (_cli is null || sender is not Button { Tag: ProfileRowViewModel row } button) return;
 
         var confirm = await AppMessageBox.ShowAsync(this,
             $"Launch Firefox with profile '{row.Name}'?",
             "Launch", AppMessageBoxButtons.YesNo, AppMessageBoxIcon.Warning);
         if (confirm != AppMessageBoxResult.Yes) return;
 
-        var button = (Button)sender;
         button.IsEnabled = false;
         try
         {
@@ -415,9 +413,8 @@ public partial class MainWindow : ChromelessWindow
 
     private async void EditPersonaButton_Click(object? sender, RoutedEventArgs e)
     {
-        if (_cli is null || sender is not Button { Tag: ProfileRowViewModel row }) return;
+        if (_cli is null || sender is not Button { Tag: ProfileRowViewModel row } button) return;
 
-        var button = (Button)sender;
         button.IsEnabled = false;
         try
         {

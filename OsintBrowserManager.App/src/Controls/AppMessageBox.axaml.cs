@@ -27,7 +27,7 @@ public partial class AppMessageBox : ChromelessWindow
     };
 
     public static Task<AppMessageBoxResult> ShowAsync(
-        Avalonia.Controls.Window? owner,
+        Window? owner,
         string message,
         string title,
         AppMessageBoxButtons buttons = AppMessageBoxButtons.Ok,

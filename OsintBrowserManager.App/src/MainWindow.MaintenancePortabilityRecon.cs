@@ -168,12 +168,12 @@ public partial class MainWindow : ChromelessWindow
         {
             return;
         }
-        var validateChoice = await AppMessageBox.ShowAsync(this,
+        var choice = await AppMessageBox.ShowAsync(this,
             "This sets up this computer in one step: it finds Firefox (and installs it with winget if missing), " +
             "imports every bundled profile fresh and empty (no cookies, logins, or session data ever transfer), and " +
             "checks each one is ready. Anything already set up is left alone. Continue?",
             "Set up this computer", AppMessageBoxButtons.YesNo, AppMessageBoxIcon.Information);
-        if (validateChoice != AppMessageBoxResult.Yes)
+        if (choice != AppMessageBoxResult.Yes)
         {
             return;
         }
